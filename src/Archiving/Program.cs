@@ -220,7 +220,7 @@ namespace BraviVel
                 Helper.UserNetCode = Helper.GetXMLAttrValue(xmlNode, "NetOperCode", true, string.Empty);
                 Helper.UserGroup = Helper.GetXMLAttrValue(xmlNode, "Group", true, string.Empty);
                 Helper.PrimaryRole = Helper.GetXMLAttrValue(xmlNode, "PrimaryRole", true, string.Empty);
-                Helper.UserIsBELMEVELAdmin = Helper.GetXMLAttrValue(xmlNode, "Administrator", true, false);
+                Helper.UserIsSYSPROAdmin = Helper.GetXMLAttrValue(xmlNode, "Administrator", true, false);
                 Helper.UserName = Helper.GetXMLNodeValue(XmlDoc.SelectSingleNode("//DocumentArchiving/Credentials/OperatorName"), "OperatorName", true, string.Empty);
 
                 xmlNode = Helper.GetXMLNode(XmlDoc, "//DocumentArchiving/Credentials/Company", "Company", true);

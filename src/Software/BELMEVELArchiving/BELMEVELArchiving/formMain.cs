@@ -47,7 +47,7 @@ namespace BraviVel {
             int threadId;
             try {
                 Visible = false;
-                string[] files = Directory.GetFiles(Helper.BELMEVELBaseDir, "lang_doublebyte.txt", SearchOption.TopDirectoryOnly);
+                string[] files = Directory.GetFiles(Helper.SYSPROBaseDir, "lang_doublebyte.txt", SearchOption.TopDirectoryOnly);
                 if (files.Length > 0) {
                     ConvertToUtf8 = true;
                 }
@@ -664,7 +664,7 @@ namespace BraviVel {
                 }
                 if (Helper.CCIObject != null) {
                     Helper.CCIObject.UnloadTranslation();
-                    Helper.CCIObject.CloseSession(Helper.BELMEVELSession);
+                    Helper.CCIObject.CloseSession(Helper.SYSPROSession);
                 }
                 Close();
             }
@@ -688,7 +688,7 @@ namespace BraviVel {
         List<cInvalidCompanyType> InvalidList;
         int ArchiveType;
         bool ConvertToUtf8;
-        FormShutdown frmShutdown = null;
+        formClosing frmShutdown = null;
         bool ShutDownRequested = false;
     }
 }
