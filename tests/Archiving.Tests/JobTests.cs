@@ -141,8 +141,8 @@ namespace BraviVel.Tests
                 run.Start("command.xml");
                 Assert.True(run.Ends());
                 string pdf = run.Archived("*.pdf").Single();
-                Assert.ThrowsAny<Exception>(() => PdfReader.Open(pdf, PdfDocumentOpenMode.ReadOnly));
-                Assert.Equal(1, PdfReader.Open(pdf, "User", PdfDocumentOpenMode.ReadOnly).PageCount);
+                Assert.ThrowsAny<Exception>(() => PdfReader.Open(pdf, PdfDocumentOpenMode.Import));
+                Assert.Equal(1, PdfReader.Open(pdf, "User", PdfDocumentOpenMode.Import).PageCount);
             }
         }
 

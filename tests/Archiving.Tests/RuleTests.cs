@@ -36,9 +36,9 @@ namespace BraviVel.Tests
             else
             {
                 Assert.Contains(KeyLength, Encoding.ASCII.GetString(File.ReadAllBytes(file)));
-                Assert.ThrowsAny<Exception>(() => PdfReader.Open(file, PdfDocumentOpenMode.ReadOnly));
-                Assert.Equal(1, PdfReader.Open(file, "User", PdfDocumentOpenMode.ReadOnly).PageCount);
-                Assert.Equal(1, PdfReader.Open(file, "Master", PdfDocumentOpenMode.ReadOnly).PageCount);
+                Assert.ThrowsAny<Exception>(() => PdfReader.Open(file, PdfDocumentOpenMode.Import));
+                Assert.Equal(1, PdfReader.Open(file, "User", PdfDocumentOpenMode.Import).PageCount);
+                Assert.Equal(1, PdfReader.Open(file, "Master", PdfDocumentOpenMode.Import).PageCount);
             }
             File.Delete(file);
         }
