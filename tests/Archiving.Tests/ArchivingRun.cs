@@ -64,12 +64,6 @@ namespace BraviVel.Tests
                 "<values><value name=\"BaseDir\" type=\"string\">" + BaseDir + "</value></values>");
         }
 
-        public static string Invoice(string Customer)
-        {
-            return "<Documents><ArchiveMetaData><Customer>" + Customer + "</Customer></ArchiveMetaData>" +
-                "<Invoice><InvoiceNumber>1</InvoiceNumber><CustomerName>" + Customer + "</CustomerName></Invoice></Documents>";
-        }
-
         // A pending archive control record with one XML file a customer, beside its template and schema
         public string AddPending(string Id, string DocumentType, int ArchiveType, string PrintFlags, params string[] Customers)
         {
@@ -83,7 +77,8 @@ namespace BraviVel.Tests
             string files = string.Empty;
             for (int i = 0; i < Customers.Length; i++)
             {
-                File.WriteAllText(Path.Combine(folder, "Invoice" + i + ".xml"), Invoice(Customers[i]));
+                File.WriteAllText(Path.Combine(folder, "Invoice" + i + ".xml"), "<Documents><ArchiveMetaData><Customer>" + Customers[i] + "</Customer></ArchiveMetaData>" +
+                    "<Invoice><InvoiceNumber>1</InvoiceNumber><CustomerName>" + Customers[i] + "</CustomerName></Invoice></Documents>");
                 files += "<XMLFile>Invoice" + i + ".xml</XMLFile>";
             }
             File.WriteAllText(Path.Combine(folder, "Control.xml"), "<SRSDocArchive><UniqueId>" + Id + "</UniqueId><ArchiveOper>ADMIN</ArchiveOper>" +
