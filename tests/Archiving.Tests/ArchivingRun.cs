@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Xml;
 
@@ -144,6 +145,37 @@ namespace BraviVel.Tests
         {
             Xdotool("mousemove --window " + Window(Name) + " 5 5 click 1").WaitForExit();
         }
+
+        // Closes the X window named Name as a window manager does when the user closes it: WM_DELETE_WINDOW
+        public void Close(string Name)
+        {
+            IntPtr display = XOpenDisplay(IntPtr.Zero);
+            ClientMessage message = new ClientMessage { Type = 33, Display = display, Window = new IntPtr(long.Parse(Window(Name))), Format = 32 };
+            message.MessageType = XInternAtom(display, "WM_PROTOCOLS", false);
+            message.Protocol = XInternAtom(display, "WM_DELETE_WINDOW", false);
+            XSendEvent(display, message.Window, false, IntPtr.Zero, ref message);
+            XCloseDisplay(display);
+        }
+
+        [StructLayout(LayoutKind.Sequential, Size = 192)]
+        private struct ClientMessage
+        {
+            public int Type;
+            public IntPtr Serial;
+            public int SendEvent;
+            public IntPtr Display, Window, MessageType;
+            public int Format;
+            public IntPtr Protocol;
+        }
+
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(IntPtr Name);
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XInternAtom(IntPtr Display, string Name, bool OnlyIfExists);
+        [DllImport("libX11.so.6")]
+        private static extern int XSendEvent(IntPtr Display, IntPtr Window, bool Propagate, IntPtr Mask, ref ClientMessage Event);
+        [DllImport("libX11.so.6")]
+        private static extern int XCloseDisplay(IntPtr Display);
 
         private static Process Xdotool(string Arguments)
         {

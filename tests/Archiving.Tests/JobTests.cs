@@ -214,16 +214,29 @@ namespace BraviVel.Tests
             }
         }
 
-        [Fact]
-        public void TheStopButtonStopsAfterTheCurrentStep()
+        // The Stop button ends the program; closing the window stops the run, shows the closing form and releases the
+        // lock too, but Mono then keeps the process in Application.Run
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TheUserStopsAfterTheCurrentStep(bool ByStopButton)
         {
             using (ArchivingRun run = new ArchivingRun())
             {
                 string pending = run.AddPending("P1", ArchivingRun.DocumentType, 1, "", Enumerable.Repeat("Bayside Bikes", 300).ToArray());
                 run.Start("command.xml");
                 Assert.True(run.WaitUntil(() => run.Archived("*.rpt").Length > 0));
-                run.Click(StopButton);
-                Assert.True(run.Ends());
+                if (ByStopButton)
+                {
+                    run.Click(StopButton);
+                    Assert.True(run.Ends());
+                }
+                else
+                {
+                    run.Close("BELMEVEL SRS Document Archiving");
+                    Assert.True(run.Shows("BELMEVEL SRS Document Archiving - Stopping"));
+                    Assert.True(run.WaitUntil(() => !File.Exists(Path.Combine(pending, "Lock"))));
+                }
                 AssertUntouched(pending);
                 Assert.InRange(run.Table("Archive/A/ArchiveControl.xml").SelectNodes("//Record").Count, 1, 299);
             }
