@@ -122,18 +122,27 @@ namespace BraviVel.Tests
         }
 
         // The X window named Name (a form or a message box by its caption, a control by its text), once it shows.
-        // One xdotool waits for it, so that no short-lived process ends while the program checks the running ones.
+        // One xdotool waits for it, so that no short-lived process ends while the program checks the running ones;
+        // it is started again when it dies on BadWindow, as it does when another window closes while it searches.
         public string Window(string Name)
         {
-            using (Process search = Xdotool("search --sync --name \"^" + Name + "$\""))
+            for (DateTime end = DateTime.Now.AddSeconds(60); DateTime.Now < end; Thread.Sleep(100))
             {
-                if (search.WaitForExit(60000))
+                using (Process search = Xdotool("search --sync --name \"^" + Name + "$\""))
                 {
-                    return search.StandardOutput.ReadToEnd().Trim().Split('\n')[0];
+                    if (!search.WaitForExit((int)Math.Max(0, (end - DateTime.Now).TotalMilliseconds)))
+                    {
+                        search.Kill();
+                        break;
+                    }
+                    string window = search.StandardOutput.ReadToEnd().Trim().Split('\n')[0];
+                    if (window.Length > 0)
+                    {
+                        return window;
+                    }
                 }
-                search.Kill();
-                return string.Empty;
             }
+            return string.Empty;
         }
 
         public bool Shows(string Name)

@@ -611,7 +611,7 @@ namespace BraviVel {
                 // Shutdown if form closed
                 if (Helper.UserClosedForm) {
                     formClosing fc = new formClosing();
-                    fc.Show(this);
+                    fc.Show();
                     return true;
                 }
 
