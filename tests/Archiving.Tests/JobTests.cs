@@ -242,6 +242,24 @@ namespace BraviVel.Tests
             }
         }
 
+        // Closing the window while the batch's last document is created skips that document, so the batch stays pending
+        [Fact]
+        public void ClosingTheWindowDuringTheLastDocumentKeepsTheBatch()
+        {
+            using (ArchivingRun run = new ArchivingRun())
+            {
+                string pending = run.AddPending("P1", ArchivingRun.DocumentType, 1, "", "Bayside Bikes");
+                File.WriteAllText(Path.Combine(pending, "Invoice0.xml"), "<Documents>" + string.Concat(Enumerable.Repeat(
+                    "<Invoice><InvoiceNumber>1</InvoiceNumber><CustomerName>Bayside Bikes</CustomerName></Invoice>", 100000)) + "</Documents>");
+                run.Start("command.xml");
+                Assert.True(run.WaitUntil(() => Directory.GetFiles(run.Temp, "*.xml", SearchOption.AllDirectories).Length > 0));
+                run.Close("BELMEVEL SRS Document Archiving");
+                Assert.True(run.WaitUntil(() => !File.Exists(Path.Combine(pending, "Lock"))));
+                Assert.Empty(run.Archived("*"));
+                AssertUntouched(pending);
+            }
+        }
+
         [Fact]
         public void AShutdownCommandStopsTheRun()
         {

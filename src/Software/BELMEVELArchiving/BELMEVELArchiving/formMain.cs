@@ -280,6 +280,13 @@ namespace BraviVel {
                                     Helper.WriteLogMessage("Client temporary folder deleted");
                                 }
 
+                                // A form closed while the last document was created skipped it: stop as the batch loop does
+                                if (!ShutDownRequested && Helper.UserClosedForm) {
+                                    Helper.RemoveArchiveLock(string.Format("<UniqueId><![CDATA[{0}]]></UniqueId>", UniqueId));
+                                    ShutDownRequested = true;
+                                    GetNextRecord = false;
+                                }
+
                                 // If no shutdown the pending folder can be removed
                                 if (!ShutDownRequested) {
                                     Helper.DeletePendingFolder(UniqueId);
