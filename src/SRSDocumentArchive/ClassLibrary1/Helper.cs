@@ -126,7 +126,10 @@ namespace BraviVel
                 if (Message.StartsWith(@"Message '[Microsoft][ODBC SQL Server Driver][SQL Server]"))
                 {
                     Message = Message.Replace(@"Message '[Microsoft][ODBC SQL Server Driver][SQL Server]", "");
-                    Message = Message.Substring(0, Message.IndexOf("generated on") - 1);
+                    if (Message.IndexOf("generated on") > 0)
+                    {
+                        Message = Message.Substring(0, Message.IndexOf("generated on") - 1);
+                    }
                 }
                 xmlPost.Append(string.Format(@"<Message><![CDATA[{0}]]></Message>", Message));
                 xmlPost.Append(string.Format(@"<Priority>{0}</Priority>", 4));
