@@ -200,7 +200,6 @@ namespace BraviVel
 
         public static string GetAppServerFile(string FileType, string ClientFileName, string Option1, string Option2)
         {
-            string GetSysproFile;
             string strResult;
             StringBuilder strRetMsg;
             try
@@ -301,7 +300,6 @@ namespace BraviVel
                         {
                             WriteLogMessage("Opened e.net solutions registry key");
                         }
-                        strValueNames = new string[rkSyspro.ValueCount];
                         strValueNames = rkSyspro.GetValueNames();
 
                         foreach (string strEntry in strValueNames)
@@ -574,14 +572,13 @@ namespace BraviVel
 
                 // Read file and Binary convert the bytes
                 byte[] toConvert = File.ReadAllBytes(FileName);
-                string xmlStr2, xmlStr1 = BitConverter.ToString(toConvert);
-                xmlStr2 = xmlStr1.Replace("-", "");
+                string fileData = BitConverter.ToString(toConvert).Replace("-", "");
 
                 StringBuilder strRetMsg = new StringBuilder();
                 strRetMsg.Append(BuildQueryString("COMTSR", "Update"));
                 strRetMsg.Append(@"<FunctionData><FunctionParameterXmlIn><SetupComtsr><Parameters><Action>CD</Action>");
                 strRetMsg.Append(xmlPost);
-                strRetMsg.Append(string.Format(@"<FileData><![CDATA[{0}]]></FileData>", xmlStr2 ));
+                strRetMsg.Append(string.Format(@"<FileData><![CDATA[{0}]]></FileData>", fileData));
                 strRetMsg.Append(@"</Parameters></SetupComtsr></FunctionParameterXmlIn><FunctionXMLIn></FunctionXMLIn></FunctionData></Report>");
 
                 //Send query post archive files xml to the SYSPRO CCI layer
@@ -703,9 +700,7 @@ namespace BraviVel
                 {
                     if (StripAmpersend)
                     {
-                        string strTemp;
-                        strTemp = CCIObject.Translate(StringToTranslate.Replace("&", "~"));
-                        strResult = strTemp.Replace("~", "&");
+                        strResult = CCIObject.Translate(StringToTranslate.Replace("&", "~")).Replace("~", "&");
                     }
                     else
                     {
