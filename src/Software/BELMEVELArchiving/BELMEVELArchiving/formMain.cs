@@ -326,7 +326,7 @@ namespace BraviVel {
 
         // *******************************************************************************
         private void CreateDocumentFile(string XmlFileName) {
-            string favFileName = string.Empty;
+            string templateCopyFileName = string.Empty;
             string newRPTFileName = string.Empty;
             string newPDFFileName = string.Empty;
 
@@ -376,17 +376,17 @@ namespace BraviVel {
                     }
 
                     // Create temp copy of report
-                    favFileName = Path.Combine(ClientTempFolder, "{" + Guid.NewGuid().ToString() + "}" + ".rpt");
-                    if (File.Exists(favFileName)) {
-                        File.Delete(favFileName);
+                    templateCopyFileName = Path.Combine(ClientTempFolder, "{" + Guid.NewGuid().ToString() + "}" + ".rpt");
+                    if (File.Exists(templateCopyFileName)) {
+                        File.Delete(templateCopyFileName);
                     }
-                    File.Copy(RPTFileName, favFileName);
+                    File.Copy(RPTFileName, templateCopyFileName);
                     if (Helper.LogRequired) {
-                        Helper.WriteLogMessage("Original template copied to: " + favFileName);
+                        Helper.WriteLogMessage("Original template copied to: " + templateCopyFileName);
                     }
 
                     report = new ReportDocument();
-                    report.Load(favFileName, OpenReportMethod.OpenReportByDefault);
+                    report.Load(templateCopyFileName, OpenReportMethod.OpenReportByDefault);
                     if (Helper.LogRequired) {
                         Helper.WriteLogMessage("New document loaded");
                     }
@@ -499,8 +499,8 @@ namespace BraviVel {
                 }
                 report = null;
                 sb = null;
-                if (!string.IsNullOrEmpty(favFileName)) {
-                    File.Delete(favFileName);
+                if (!string.IsNullOrEmpty(templateCopyFileName)) {
+                    File.Delete(templateCopyFileName);
                 }
                 if (!string.IsNullOrEmpty(XMLFileName)) {
                     File.Delete(XMLFileName);
