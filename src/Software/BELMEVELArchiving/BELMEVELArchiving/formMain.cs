@@ -543,7 +543,7 @@ namespace BraviVel {
                         hexInt = hexInt + 2;
                     }
                 }
-                char[] splitter = {';', ';', ';'};
+                char[] splitter = {';'};
                 string[] info = pdfString.Split(splitter, StringSplitOptions.RemoveEmptyEntries);
                 if (info.Length > 0) {
                     int.TryParse(info[0], out PdfEncrypt.EncryptLevel);
@@ -579,7 +579,7 @@ namespace BraviVel {
                 if (doc.SelectSingleNode("//Documents/ArchiveMetaData") != null) {
                     XmlNode node = doc.SelectSingleNode("//Documents/ArchiveMetaData");
 
-                    metaData = node.OuterXml.ToString();
+                    metaData = node.OuterXml;
 
                     doc.DocumentElement.RemoveChild(node);
                     doc.Save(XMLFileName);
