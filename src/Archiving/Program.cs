@@ -141,7 +141,6 @@ namespace BraviVel
             string[] cmdString;
             string fileName;
             int count;
-            string commandLine;
 
             try
             {
@@ -183,8 +182,6 @@ namespace BraviVel
                         Helper.DevEnvironment = true;
                 
                 } //for loop                    
-                
-                commandLine = fileName;
             }
 
             catch
@@ -192,7 +189,7 @@ namespace BraviVel
                 throw;
             }
 
-            return commandLine;
+            return fileName;
         }
 
         static private void ReadCommandLineFile(string FileName)
