@@ -201,7 +201,7 @@ namespace BraviVel
                 XmlDoc.XmlResolver = null;
                 XmlDoc.Load(FileName);
 
-                XmlNode xmlNode = Helper.GetXMLNode(XmlDoc, "//DocumentArchiving/UniqueId", "TimeOut", false);
+                XmlNode xmlNode = Helper.GetXMLNode(XmlDoc, "//DocumentArchiving/UniqueId", "UniqueId", false);
                 Helper.UniqueId = Helper.GetXMLNodeValue(xmlNode, "UniqueId", false, string.Empty);
 
 
