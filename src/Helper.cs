@@ -533,7 +533,7 @@ namespace BraviVel
                 strServerFileIn.Append(@"<TimeOut></TimeOut>");
                 strServerFileIn.Append(string.Format(@"<PortNumber><![CDATA[{0}]]></PortNumber>", PortNumber));
                 strServerFileIn.Append(string.Format(@"<ClientServer>{0}</ClientServer>", (ClientServer ? "1" : "0")));
-                strServerFileIn.Append(string.Format(@"<IPAddress><![CDATA[{0}]]></IPAddress>",(IpAddress)));
+                strServerFileIn.Append(string.Format(@"<IPAddress><![CDATA[{0}]]></IPAddress>", IpAddress));
                 strServerFileIn.Append(string.Format(@"<Serv><![CDATA[{0}]]></Serv>", Server));
                 strServerFileIn.Append(@"</InitializeSession>");
 
